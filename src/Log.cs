@@ -8,7 +8,7 @@ public static class Log
 {
     private const long MaxBytes = 2 * 1024 * 1024; // 2 MB
 
-    private static readonly string Dir = Path.Combine(
+    internal static readonly string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NvrViewer");
     private static readonly string FilePath = Path.Combine(Dir, "nvrviewer.log");
     private static readonly object Gate = new();
