@@ -4,7 +4,12 @@
 // from its command line:
 //   --port N (8080)  --user NAME (admin)  --password TEXT (12345)  --cameras N (4)
 //   --isapi-only     no ONVIF: /onvif/ answers 404
+//   --rtsp           also serve the streams: Debian's rtsp-server-perl takes clients on port 554,
+//                    and per camera two ffmpeg processes push a generated test picture to it, the
+//                    main and the sub stream at the sizes of StreamSizes, at the paths named above
+using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
@@ -22,7 +27,10 @@ public sealed class Recorder : IDisposable
     /// <summary>Width and height of the main (stream 1) and sub (stream 2) stream of every camera.</summary>
     public static readonly (int Width, int Height)[] StreamSizes = [(640, 360), (320, 180)];
 
+    private const int RtspSourcePort = 5545;
+
     private readonly HttpListener _listener = new();
+    private readonly List<Process> _rtspProcesses = new();
     private string _user = "admin";
     private string _password = "12345";
 
@@ -33,6 +41,7 @@ public sealed class Recorder : IDisposable
     public static Recorder Start(string[] args)
     {
         var recorder = new Recorder();
+        bool rtsp = false;
         for (int i = 0; i < args.Length; i++)
         {
             switch (args[i])
@@ -42,6 +51,7 @@ public sealed class Recorder : IDisposable
                 case "--password": recorder._password = args[++i]; break;
                 case "--cameras": recorder.Cameras = int.Parse(args[++i]); break;
                 case "--isapi-only": recorder.IsapiOnly = true; break;
+                case "--rtsp": rtsp = true; break;
                 default: throw new ArgumentException($"unknown option {args[i]}");
             }
         }
@@ -50,7 +60,46 @@ public sealed class Recorder : IDisposable
         recorder._listener.Prefixes.Add($"http://localhost:{recorder.Port}/");
         recorder._listener.Start();
         _ = recorder.ServeAsync();
+        if (rtsp)
+            recorder.StartStreams();
         return recorder;
+    }
+
+    private void StartStreams()
+    {
+        _rtspProcesses.Add(Run("rtsp-server-perl", "--clientport", "554", "--serverport", $"{RtspSourcePort}",
+            "--client_listen_address", "127.0.0.1", "--source_listen_address", "127.0.0.1"));
+        for (var waited = Stopwatch.StartNew(); ; Thread.Sleep(200))
+        {
+            try
+            {
+                using var probe = new TcpClient("127.0.0.1", RtspSourcePort);
+                break;
+            }
+            catch (SocketException) when (waited.Elapsed < TimeSpan.FromSeconds(15))
+            {
+            }
+        }
+
+        for (int camera = 1; camera <= Cameras; camera++)
+        {
+            for (int stream = 1; stream <= 2; stream++)
+            {
+                var (width, height) = StreamSizes[stream - 1];
+                _rtspProcesses.Add(Run("ffmpeg", "-nostdin", "-loglevel", "error", "-re",
+                    "-f", "lavfi", "-i", $"testsrc=size={width}x{height}:rate=10",
+                    "-c:v", "mpeg4", "-g", "10", "-f", "rtsp",
+                    $"rtsp://127.0.0.1:{RtspSourcePort}/Streaming/Channels/{camera * 100 + stream}"));
+            }
+        }
+    }
+
+    private static Process Run(string program, params string[] arguments)
+    {
+        var info = new ProcessStartInfo(program) { UseShellExecute = false };
+        foreach (string argument in arguments)
+            info.ArgumentList.Add(argument);
+        return Process.Start(info)!;
     }
 
     private async Task ServeAsync()
@@ -192,5 +241,16 @@ public sealed class Recorder : IDisposable
         return answer is null ? (404, "") : (200, answer.ToString());
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose()
+    {
+        _listener.Close();
+        foreach (Process process in _rtspProcesses)
+        {
+            process.Kill(entireProcessTree: true);
+            process.WaitForExit();
+            process.Dispose();
+        }
+
+        _rtspProcesses.Clear();
+    }
 }
