@@ -29,14 +29,20 @@ internal static class TestEnvironment
         File.Delete(Path.Combine(Log.Dir, "devices.json"));
     }
 
-    public static Recorder StartRecorder(params string[] extra)
+    /// <summary>The checkout's top folder, found from the test assembly's place in tests/NvrViewer.Tests/bin.</summary>
+    public static string RepositoryRoot { get; } = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
+
+    public static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        return Recorder.Start(["--port", port.ToString(), "--user", User, "--password", Password, "--cameras", "3", .. extra]);
+        return port;
     }
+
+    public static Recorder StartRecorder(params string[] extra)
+        => Recorder.Start(["--port", FreePort().ToString(), "--user", User, "--password", Password, "--cameras", "3", .. extra]);
 
     public static NvrDevice DeviceFor(Recorder recorder, string password = Password)
         => new() { Name = "Stand-in", Host = "127.0.0.1", OnvifPort = recorder.Port, User = User, Password = password };
