@@ -22,6 +22,7 @@ public class VideoPanel : Grid
         HorizontalAlignment = HorizontalAlignment.Center,
         VerticalAlignment = VerticalAlignment.Top,
         IsHitTestVisible = false,
+        Visibility = Visibility.Collapsed,
     };
 
     private RtspDecoder? _decoder;
@@ -43,7 +44,11 @@ public class VideoPanel : Grid
     public string? StreamLabel
     {
         get => _label.Text;
-        set => _label.Text = value;
+        set
+        {
+            _label.Text = value;
+            _label.Visibility = string.IsNullOrEmpty(value) ? Visibility.Collapsed : Visibility.Visible;
+        }
     }
 
     public void Attach(RtspDecoder decoder)
