@@ -69,7 +69,7 @@ public class VendorServiceTests
     }
 
     [Fact]
-    public async Task MessagesAreReadFromTheServedJsonInTheirLanguage()
+    public async Task MessagesAreReadFromTheServedJsonInTheirLanguageAndFailuresReachTheCaller()
     {
         using var service = new ServedFolder();
         File.Copy(Path.Combine(TestEnvironment.RepositoryRoot, "stubs", "VendorService", "messages.json"),
@@ -80,6 +80,10 @@ public class VendorServiceTests
         Assert.StartsWith("Mensaje", PushService.MessageFor(message, "es"));
         Assert.StartsWith("Sample", PushService.MessageFor(message, "en"));
         Assert.Equal("", PushService.MessageFor(message, "de"));
+
+        // A failed fetch is not swallowed: MainWindow's CheckPushAsync catches and logs it.
+        Environment.SetEnvironmentVariable(AppLinks.ServiceUrlVariable, "http://127.0.0.1:1/");
+        await Assert.ThrowsAnyAsync<HttpRequestException>(PushService.FetchAsync);
     }
 
     [Fact]
