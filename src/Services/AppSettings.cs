@@ -10,6 +10,7 @@ namespace NvrViewer.Services;
 public static class AppSettings
 {
     private static readonly string FilePath = Path.Combine(Log.Dir, "settings.json");
+    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
     private static Data? _data;
 
     private sealed class Data
@@ -57,7 +58,7 @@ public static class AppSettings
         try
         {
             Directory.CreateDirectory(Log.Dir);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(Current, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(Current, Options));
         }
         catch (Exception ex)
         {
