@@ -27,12 +27,13 @@ namespace NvrViewer
             if (!SingleInstance.TryAcquire())
             {
                 // Shutdown is requested before base.OnStartup, so this copy never raises the
-                // Startup event.
+                // Startup event, and it returns before MainWindow is created, so it shows no window.
                 SingleInstance.SignalExisting();
                 Shutdown();
                 return;
             }
             base.OnStartup(e);
+            new MainWindow().Show();
         }
 
         protected override void OnExit(ExitEventArgs e)

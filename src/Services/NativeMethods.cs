@@ -18,6 +18,9 @@ internal static class NativeMethods
     internal static extern bool PostMessage(nint hwnd, int msg, nint wParam, nint lParam);
 
     [DllImport("user32.dll")]
+    internal static extern bool AllowSetForegroundWindow(int processId);
+
+    [DllImport("user32.dll")]
     internal static extern nint GetSystemMenu(nint hwnd, bool revert);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]

@@ -7,6 +7,7 @@ namespace NvrViewer.Services;
 public static class SingleInstance
 {
     private const nint HwndBroadcast = 0xFFFF;
+    private const int AsfwAny = -1;
     private static readonly int ShowMessage = NativeMethods.RegisterWindowMessage("NvrViewer.ShowWindow");
     private static Mutex? _mutex;
 
@@ -23,7 +24,12 @@ public static class SingleInstance
         return true;
     }
 
-    public static void SignalExisting() => NativeMethods.PostMessage(HwndBroadcast, ShowMessage, 0, 0);
+    /// <summary>Lets the first copy take the foreground, then asks it to show itself.</summary>
+    public static void SignalExisting()
+    {
+        NativeMethods.AllowSetForegroundWindow(AsfwAny);
+        NativeMethods.PostMessage(HwndBroadcast, ShowMessage, 0, 0);
+    }
 
     public static bool IsShowRequest(int msg) => msg == ShowMessage;
 

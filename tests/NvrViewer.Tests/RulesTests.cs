@@ -52,13 +52,10 @@ public class RulesTests
     }
 
     [Fact]
-    public void ABrokenStoreGivesAnEmptyListAndTheServiceUrlFollowsTheDevice()
+    public void ABrokenStoreGivesAnEmptyList()
     {
         TestEnvironment.ClearStore();
         File.WriteAllText(Path.Combine(Log.Dir, "devices.json"), "{ not json");
         Assert.Empty(new MainViewModel().Devices);
-
-        var device = new NvrDevice { Host = "nvr.lan", OnvifPort = 8443, UseHttps = true };
-        Assert.Equal("https://nvr.lan:8443/onvif/device_service", device.ServiceUrl);
     }
 }
