@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -123,7 +124,7 @@ public partial class MainWindow : Window
             // The date is written as yyyyMMdd and read as a number, so it can be compared with the
             // From and To ranges of a message; for example, 20240315 falls between 20240301 and
             // 20240331.
-            long today = long.Parse(DateTime.Now.ToString("yyyyMMdd"));
+            long today = long.Parse(DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
             string language = PushService.CurrentLanguage();
             int shownId = AppSettings.LoadPushShownId();
 

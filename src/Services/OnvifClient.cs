@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -134,7 +135,7 @@ public sealed class OnvifClient : IDisposable
 
     /// <summary>
     /// 单个 GetStreamUri，请求 RTSP 上的 RTP 单播地址。
-    /// 任何失败都当作这一配置没有地址。
+    /// 除调用方取消外，任何失败都当作这一配置没有地址。
     /// </summary>
     private async Task<Uri?> TryGetStreamUriAsync(string mediaUrl, string profileToken, CancellationToken ct)
     {
@@ -151,7 +152,7 @@ public sealed class OnvifClient : IDisposable
             // throws here and is caught below, also giving null.
             return string.IsNullOrWhiteSpace(u) ? null : new Uri(u);
         }
-        catch (Exception)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return null;
         }
@@ -291,7 +292,7 @@ public sealed class OnvifClient : IDisposable
         // The timestamp is UTC with millisecond precision and a literal Z, the form expected in
         // wsu:Created; the same string must go into both the digest and the Created element or the
         // device computes a different hash.
-        var created = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        var created = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         var digest = ComputePasswordDigest(nonce, created, _device.Password);
 
         return new XElement(Soap + "Envelope",

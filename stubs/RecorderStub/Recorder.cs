@@ -1,13 +1,14 @@
 // Plain stand-in for the network video recorder: a device, not rebuilt here. It answers on
-// 127.0.0.1 the ONVIF calls that OnvifClient makes (checking the WS-Security password digest) and
-// the ISAPI routes that IsapiClient reads (behind HTTP Basic authentication), with answers built
-// from its command line:
+// 127.0.0.1 the ONVIF calls that OnvifClient makes (checking the WS-Security password digest and
+// that its Created time is now) and the ISAPI routes that IsapiClient reads (behind HTTP Basic
+// authentication), with answers built from its command line:
 //   --port N (8080)  --user NAME (admin)  --password TEXT (12345)  --cameras N (4)
 //   --isapi-only     no ONVIF: /onvif/ answers 404
 //   --rtsp           also serve the streams: Debian's rtsp-server-perl takes clients on port 554,
 //                    and per camera two ffmpeg processes push a generated test picture to it, the
 //                    main and the sub stream at the sizes of StreamSizes, at the paths named above
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -37,6 +38,9 @@ public sealed class Recorder : IDisposable
     public int Port { get; private set; } = 8080;
     public int Cameras { get; private set; } = 4;
     public bool IsapiOnly { get; private set; }
+
+    /// <summary>Raised with the name of each authorized ONVIF call, before it is answered.</summary>
+    public event Action<string>? OnvifCalled;
 
     public static Recorder Start(string[] args)
     {
@@ -155,6 +159,7 @@ public sealed class Recorder : IDisposable
             return (400, Fault("Sender not authorized").ToString());
 
         XElement? call = request.Root?.Element(Soap + "Body")?.Elements().FirstOrDefault();
+        OnvifCalled?.Invoke(call?.Name.LocalName ?? "");
         XElement? answer = call?.Name.LocalName switch
         {
             "GetDeviceInformation" => new XElement(Tds + "GetDeviceInformationResponse",
@@ -195,11 +200,16 @@ public sealed class Recorder : IDisposable
             new XElement(Trt + "MediaUri", new XElement(Tt + "Uri", $"rtsp://{host}:554/Streaming/Channels/{id}")));
     }
 
-    /// <summary>WS-Security UsernameToken: Base64(SHA1(nonce + created + password)) with the configured user.</summary>
+    /// <summary>
+    /// WS-Security UsernameToken: Base64(SHA1(nonce + created + password)) with the configured user,
+    /// and a Created time within five minutes of the recorder's clock.
+    /// </summary>
     private bool IsDigestValid(XDocument request)
     {
         string Text(string name) => request.Descendants().FirstOrDefault(e => e.Name.LocalName == name)?.Value ?? "";
-        if (Text("Username") != _user || Text("Nonce") == "")
+        if (Text("Username") != _user || Text("Nonce") == ""
+            || !DateTime.TryParse(Text("Created"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out DateTime created)
+            || (DateTime.UtcNow - created).Duration() > TimeSpan.FromMinutes(5))
             return false;
         byte[] nonce = Convert.FromBase64String(Text("Nonce"));
         byte[] hash = SHA1.HashData([.. nonce, .. Encoding.UTF8.GetBytes(Text("Created")), .. Encoding.UTF8.GetBytes(_password)]);

@@ -1,5 +1,7 @@
+using System.Globalization;
 using NvrViewer.Models;
 using NvrViewer.Resources;
+using NvrViewer.Services;
 using NvrViewer.ViewModels;
 
 namespace NvrViewer.Tests;
@@ -57,6 +59,27 @@ public class MainViewModelTests
         Assert.Equal(("Profile_201", "Profile_202"), (second.MainProfileToken, second.SubProfileToken));
         Assert.Same(vm.Cameras[0], vm.SelectedCamera);
         Assert.Equal(vm.Cameras, vm.MosaicCameras);
+    }
+
+    [Fact]
+    public async Task OnvifSignsItsRequestsWithAGregorianTimeUnderAnyCulture()
+    {
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        using var recorder = TestEnvironment.StartRecorder();
+        var vm = await ConnectedViewModel(recorder);
+
+        Assert.Contains("NVR stand-in", vm.StatusText);
+    }
+
+    [Fact]
+    public async Task CancellingWhileTheCamerasAreListedStopsTheListing()
+    {
+        using var recorder = TestEnvironment.StartRecorder();
+        using var cancel = new CancellationTokenSource();
+        recorder.OnvifCalled += call => { if (call == "GetStreamUri") cancel.Cancel(); };
+        using var onvif = new OnvifClient(TestEnvironment.DeviceFor(recorder));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => onvif.GetCameraProfilesAsync(cancel.Token));
     }
 
     [Fact]
