@@ -1222,10 +1222,10 @@ public partial class MainWindow : Window
     {
         // The handler is unhooked before each decoder is disposed, so a status message arriving
         // while it is being torn down cannot touch the UI.
-        foreach ((RtspDecoder Decoder, Action<string> OnStatus) in _mosaic.Values)
+        foreach ((RtspDecoder decoder, Action<string> onStatus) in _mosaic.Values)
         {
-            Decoder.StatusChanged -= OnStatus;
-            Decoder.Dispose();
+            decoder.StatusChanged -= onStatus;
+            decoder.Dispose();
         }
 
         _mosaic.Clear();
